@@ -121,8 +121,7 @@ class LoginForm : Form
         string raw;
         // Script errors during navigation or page load are expected; skip this tick and try again
         // in one second.
-        try { raw = await view.CoreWebView2.ExecuteScriptAsync(Script(key))
-            ; }
+        try { raw = await view.CoreWebView2.ExecuteScriptAsync(Script(key)); }
         catch { return; }
         raw = (raw ?? "").Trim('"');
         var split = raw.IndexOf('|');
